@@ -104,7 +104,6 @@ static void Serve(TcpClient tClient)
     finally
     {
         tPg?.Dispose();
-        tClient.Dispose();
     }
 }
 
