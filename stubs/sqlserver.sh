@@ -8,7 +8,7 @@ pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
 runuser -u postgres -- psql -qc "create role ccs login password 'ccspass'" 2>/dev/null || true
 if runuser -u postgres -- createdb -O ccs ccssession 2>/dev/null; then
     PGPASSWORD=ccspass psql -q -h 127.0.0.1 -U ccs -d ccssession -v ON_ERROR_STOP=1 \
-        -c "create domain datetime as timestamp" -f src/___/Web/Login/LoginCheck/usersession.sql
+        -c "create domain datetime as timestamp" -f src/Web/Login/LoginCheck/usersession.sql
 fi
 dotnet build -v q stubs/SqlServer >/dev/null
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 &
