@@ -216,9 +216,9 @@ namespace LoginCheck
                 set_userSession("ServerUp", "false");
             }
             webID = tWebID;
-            string tRethod = null;
-            tRethod = chekWebId(webID);
-            switch (tRethod)
+            string tResult = null;
+            tResult = chekWebId(webID);
+            switch (tResult)
             {
                 case "A":
                     break;
